@@ -598,6 +598,18 @@ namespace Selbera.IO.Win10BLE
             // This runs on the WinRT notification thread, concurrently with the polling loops in
             // Execute and ExecuteScalar.
             _ReadBuffers.Write(data);
+            _dataReceivedEventHandler?.Invoke(this, data);
+        }
+
+        /// <summary>
+        /// 设置当前特征值，通知与写入共用
+        /// </summary>
+        internal void SetCurrentCharacteristic(GattCharacteristic characteristic)
+        {
+            _notifyCharacteristic = characteristic;
+            _writeCharacteristic = characteristic;
+            _notifyCharacteristic.ValueChanged -= OnValueChanged;
+            _notifyCharacteristic.ValueChanged += OnValueChanged;
         }
         #endregion
     }

@@ -849,6 +849,18 @@ namespace Selbera.IO.Win10BLE
             Write(data2);
         }
 
+        /// <summary>
+        /// 释放服务与设备句柄，下次执行时重新连接
+        /// </summary>
+        public void Close()
+        {
+            _communicationService?.Dispose();
+            _communicationService = null;
+            _notifyCharacteristic = null;
+            DeviceHandle?.Dispose();
+            DeviceHandle = null;
+        }
+
         public void Dispose()
         {
             try
@@ -868,6 +880,7 @@ namespace Selbera.IO.Win10BLE
         {
             CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out byte[] data);
             _ReadBuffers.Write(data);
+            _dataReceivedEventHandler?.Invoke(this, data);
             ASCIIEncoding encoding = new ASCIIEncoding();
             char[] chars = encoding.GetChars(data);
 
@@ -902,7 +915,7 @@ namespace Selbera.IO.Win10BLE
         public async Task<IList<BLEGattService>> GetServicesAsync(ICommClient comm)
         {
             List<BLEGattService> service = new List<BLEGattService>();
-            if (comm is Win10BLECommClient client)
+            if (comm is Windows10BleCommClient client)
             {
                 GattDeviceServicesResult result = await client.DeviceHandle.GetGattServicesAsync();
                 if (result != null)
@@ -1010,6 +1023,17 @@ namespace Selbera.IO.Win10BLE
             }
 
             return succ;
+        }
+
+        /// <summary>
+        /// 设置当前通知与写入特征值
+        /// </summary>
+        internal void SetCurrentCharacteristic(GattCharacteristic characteristic, GattCharacteristic writeCharacteristic)
+        {
+            _notifyCharacteristic = characteristic;
+            _writeCharacteristic = writeCharacteristic;
+            _notifyCharacteristic.ValueChanged -= OnValueChanged;
+            _notifyCharacteristic.ValueChanged += OnValueChanged;
         }
 
         /// <summary>

@@ -324,6 +324,7 @@ namespace Selbera.IO.Win10BLE
             // rebuilt from several of these calls.
             CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out data);
             _ReadBuffers.Write(data);
+            DataReceived?.Invoke(this, data);
             Debug.WriteLine("接收数据: " + DateTime.Now.ToString("HH:mm:ss.fff") + ":" + Encoding.UTF8.GetString(data));
         }
 
@@ -393,6 +394,7 @@ namespace Selbera.IO.Win10BLE
 
         public void Close()
         {
+            _IsOpen = false;
             // Disposal runs on a worker task, so a call that hangs cannot block the caller for
             // longer than GATTTimeOut seconds.
             var task = Task.Run(() =>
