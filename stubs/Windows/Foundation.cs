@@ -1,6 +1,5 @@
 // Stand-in for the Windows Runtime API (Windows.Foundation, Windows.Storage.Streams,
 // Windows.Security.Cryptography): only the members the library calls. Not the Windows code.
-using System;
 
 namespace Windows.Foundation
 {
@@ -11,7 +10,6 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Length { get; }
     }
 
     internal sealed class ByteBuffer : IBuffer
@@ -22,8 +20,6 @@ namespace Windows.Storage.Streams
         {
             Bytes = (byte[])bytes.Clone();
         }
-
-        public uint Length => (uint)Bytes.Length;
     }
 }
 

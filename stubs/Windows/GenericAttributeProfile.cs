@@ -19,14 +19,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattWriteOption
     {
         WriteWithResponse,
-        WriteWithoutResponse,
     }
 
     public enum GattClientCharacteristicConfigurationDescriptorValue
     {
-        None,
         Notify,
-        Indicate,
     }
 
     public sealed class GattDeviceServicesResult

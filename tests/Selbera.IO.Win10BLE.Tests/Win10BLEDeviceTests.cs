@@ -32,7 +32,7 @@ namespace Selbera.IO.Win10BLE.Tests
             using (var radio = new TestRadio())
             using (var device = new Win10BLEDevice())
             {
-                var peripheral = radio.Add(new EchoPeripheral(0x3A0001, TestRadio.Service, TestRadio.Notify, TestRadio.Notify));
+                radio.Add(new EchoPeripheral(0x3A0001, TestRadio.Service, TestRadio.Notify, TestRadio.Notify));
                 var station = new BLEStation { Address = 0x3A0001 };
 
                 Assert.IsType<Win10BLECommClient>(device.Connect(station, Settings));
