@@ -69,26 +69,25 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattDeviceService : IDisposable
     {
-        readonly BluetoothLEDevice _device;
         readonly IReadOnlyList<GattCharacteristic> _characteristics;
         bool _disposed;
 
         internal GattDeviceService(BluetoothLEDevice device, Guid uuid, IEnumerable<Guid> characteristics)
         {
-            _device = device;
+            Device = device;
             Uuid = uuid;
             _characteristics = characteristics.Select(c => new GattCharacteristic(this, c)).ToList();
         }
 
         public Guid Uuid { get; }
 
-        internal BluetoothLEDevice Device => _device;
+        internal BluetoothLEDevice Device { get; }
 
         /// <summary>
         /// Reaches the peripheral while neither this service nor its device object is disposed and
         /// the peripheral is in range.
         /// </summary>
-        internal bool Reachable => !_disposed && _device.ConnectionStatus == BluetoothConnectionStatus.Connected;
+        internal bool Reachable => !_disposed && Device.ConnectionStatus == BluetoothConnectionStatus.Connected;
 
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync()
         {
