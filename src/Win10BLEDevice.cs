@@ -97,8 +97,9 @@ namespace Selbera.IO.Win10BLE
         public void StartDiscovery()
         {
             // Clearing before Start means every discovery run begins with an empty list; stations
-            // seen in an earlier run must advertise again to reappear.
-            _scanedSlaveStations.Clear();
+            // seen in an earlier run must advertise again to reappear. The watcher callback adds
+            // under _scanLock, so the list is cleared under it too.
+            lock (_scanLock) { _scanedSlaveStations.Clear(); }
             _watcher.Start();
         }
 
@@ -417,8 +418,8 @@ namespace Selbera.IO.Win10BLE
         {
             var commClient = comm as Win10BLECommClient;
             // This overload works only on the client's current characteristic; the UUID is just
-            // checked against it.
-            if (commClient == null || commClient.Characteristic.Uuid != characteristicUuid) return false;
+            // checked against it, and a client with none gives false.
+            if (commClient == null || commClient.Characteristic?.Uuid != characteristicUuid) return false;
             GattCharacteristic characteristic = commClient.Characteristic;
             var status = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
             return status == GattCommunicationStatus.Success;

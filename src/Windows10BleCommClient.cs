@@ -171,13 +171,14 @@ namespace Selbera.IO.Win10BLE
 
                 if (contains_priority12)
                 {
-                    // The UUID is advertised least-significant byte first. It is reversed into
-                    // reading order, then turned into 32 hex digits that Guid.Parse accepts.
-                    byte[] uid = scanedSlaveStations[i].Advertisement[7];
+                    // Each UUID is advertised least-significant byte first. A copy of the list is
+                    // reversed, so each UUID reads in order, 32 hex digits apiece, and the stored
+                    // advertisement keeps its bytes.
+                    byte[] uid = (byte[])scanedSlaveStations[i].Advertisement[7].Clone();
                     Array.Reverse(uid, 0, uid.Length);
-                    Guid guid = Guid.Parse(BitConverter.ToString(uid, 0).Replace("-", String.Empty).ToLower());
+                    string uids = BitConverter.ToString(uid, 0).Replace("-", String.Empty).ToLower();
                     // Only stations exposing the custom service go on to the name check.
-                    if (guid != BLEUuids.CUSTOM_SERVICE)
+                    if (!Enumerable.Range(0, uids.Length / 32).Any(k => Guid.Parse(uids.Substring(k * 32, 32)) == BLEUuids.CUSTOM_SERVICE))
                         continue;
 
                     byte[] name_s = scanedSlaveStations[i].Advertisement[9];
@@ -794,10 +795,12 @@ namespace Selbera.IO.Win10BLE
         /// <summary>
         /// Data goes out in MTU-sized chunks (20 bytes), each written with response. For example,
         /// 45 bytes go as 20, 20 and 5. Sending stops after the first full chunk whose write is not
-        /// a success.
+        /// a success. Nothing is sent while no write characteristic is bound.
         /// </summary>
         public async Task WriteAsync(byte[] data)
         {
+            if (_writeCharacteristic == null)
+                return;
             GattWriteOption option = GattWriteOption.WriteWithResponse;
             int n = data.Length / MTU;
             int nose = data.Length % MTU;
@@ -1078,7 +1081,7 @@ namespace Selbera.IO.Win10BLE
         /// </summary>
         public async Task<bool> OpenNotifyAsync(Guid characteristicUuid)
         {
-            if (this.Characteristic.Uuid != characteristicUuid)
+            if (this.Characteristic?.Uuid != characteristicUuid)
                 return false;
 
             GattCharacteristic characteristic = this.Characteristic;

@@ -195,7 +195,8 @@ namespace Selbera.IO.Win10BLE
                 {
                     // For services in _v3UseAtConnectServices, the slower reconnect path below is
                     // forced whenever the cached connection returns a different service than the
-                    // configured one.
+                    // configured one. A client whose characteristics are not resolved yet, such as
+                    // a new client of a device that another client holds, takes that path too.
                     var needReConfig =
                         _v3UseAtConnectServices.Any(t => t == settings.ServiceUuid);
                     // This assignment stays on the instance. After one connect to this device
@@ -224,6 +225,7 @@ namespace Selbera.IO.Win10BLE
                                     DeviceHandle = status.DeviceHandle;
                                 }
                                 if (_CommunicationService == null ||
+                                    _NotifyCharacteristic == null || _WriteCharacteristic == null ||
                                     needReConfig && _CommunicationService.Uuid != Guid.Parse(Settings.ServiceUuid))
                                 {
 
@@ -241,9 +243,9 @@ namespace Selbera.IO.Win10BLE
                                     {
                                         var service = result.DeviceServices.FirstOrDefault(i => i.Uuid != Guid.Parse(settings.ServiceUuid));
                                         _NotifyCharacteristic = service.GetCharacteristics(Guid.Parse(settings.CharacteristicUuid)).FirstOrDefault();
-                                        // The lambda passes null as the sender, which
-                                        // OnValueChanged does not read.
-                                        _NotifyCharacteristic.ValueChanged += (s, a) => OnValueChanged(null, a);
+                                        // Removed before added, as in the branch below.
+                                        _NotifyCharacteristic.ValueChanged -= OnValueChanged;
+                                        _NotifyCharacteristic.ValueChanged += OnValueChanged;
                                         _WriteCharacteristic = service.GetCharacteristics(Guid.Parse(settings.WriteCharacteristicUuid)).FirstOrDefault();
                                     }
                                     else
@@ -402,6 +404,7 @@ namespace Selbera.IO.Win10BLE
                 Debug.WriteLine("#BLE正在释放连接..");
                 _CommunicationService?.Dispose();
                 _NotifyCharacteristic = null;
+                _WriteCharacteristic = null;
                 _CommunicationService = null;
                 DeviceHandle?.Dispose();
                 DeviceHandle = null;
@@ -416,6 +419,7 @@ namespace Selbera.IO.Win10BLE
                 DeviceHandle = null;
                 _CommunicationService = null;
                 _NotifyCharacteristic = null;
+                _WriteCharacteristic = null;
             }
             Debug.WriteLine("设备已关闭..");
         }

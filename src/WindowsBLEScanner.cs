@@ -108,11 +108,11 @@ namespace Selbera.IO.Win10BLE
                 {
                     var guidBin = (byte[])_ScanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.CompleteServiceUUIDs128Bit].Clone();
                     // The UUID bytes are reversed from their advertised order so the hex text
-                    // reads in normal GUID order. The bytes are cloned first so the stored
-                    // advertisement keeps its original order.
+                    // reads in normal GUID order, 32 digits for each UUID of the list. The bytes
+                    // are cloned first so the stored advertisement keeps its original order.
                     Array.Reverse(guidBin, 0, guidBin.Length);
-                    var guidFind = Guid.Parse(BitConverter.ToString(guidBin, 0).Replace("-", string.Empty).ToLower());
-                    if (guidFind != BLEUuids.CUSTOM_SERVICE)
+                    var guidHex = BitConverter.ToString(guidBin, 0).Replace("-", string.Empty).ToLower();
+                    if (!Enumerable.Range(0, guidHex.Length / 32).Any(k => Guid.Parse(guidHex.Substring(k * 32, 32)) == BLEUuids.CUSTOM_SERVICE))
                     {
                         continue;
                     }

@@ -14,13 +14,18 @@ namespace Selbera.IO.Win10BLE.Tests
         static readonly List<string> Vids = new List<string> { "2E19" };
 
         /// <summary>
+        /// A complete list of two 128-bit service UUIDs, the custom service second.
+        /// </summary>
+        static readonly byte[] ServiceList = TestRadio.Advertised(TestRadio.Service).Concat(TestRadio.Advertised(BLEUuids.CUSTOM_SERVICE)).ToArray();
+
+        /// <summary>
         /// One station in each accepted format, then three that no rule accepts: no local name, a
         /// foreign service and a foreign vid.
         /// </summary>
         static void BringStations(TestRadio radio)
         {
             var mac = new byte[] { 1, 2, 3, 4, 5, 6 };
-            radio.Station(NameStation, "A123ab9F", 0x07, TestRadio.Advertised(BLEUuids.CUSTOM_SERVICE));
+            radio.Station(NameStation, "A123ab9F", 0x07, ServiceList);
             radio.Station(ShortStation, "Meter", 0xFF, new byte[] { 0x19, 0x2E, 0x34, 0x12, 7 }.Concat(mac).ToArray());
             radio.Station(LongStation, "Scale", 0xFF, new byte[] { 0x19, 0x2E, (byte)'P', (byte)'0', (byte)'0', (byte)'1' }.Concat(mac).Append((byte)0).ToArray());
             radio.Station(0x1A2B3C4D04, null, 0xFF, new byte[] { 0x19, 0x2E, 0x34, 0x12, 7 }.Concat(mac).ToArray());
@@ -103,7 +108,9 @@ namespace Selbera.IO.Win10BLE.Tests
                 var client = new Windows10BleCommClient();
 
                 AssertAccepted(client.ScanStationByList(Pids, Vids));
-                Assert.Equal(new[] { NameStation }, client.ScanStation("123", "2E19").Select(s => s.Address));
+                var found = client.ScanStation("123", "2E19");
+                Assert.Equal(new[] { NameStation }, found.Select(s => s.Address));
+                Assert.Equal(ServiceList, found[0].Advertisement[7]);
 #pragma warning disable CS0612
                 Assert.Equal(NameStation, client.Find("123").Address);
                 Assert.Equal(LongStation, client.Find("Scale").Address);

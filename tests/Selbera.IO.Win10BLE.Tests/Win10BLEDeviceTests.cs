@@ -58,6 +58,7 @@ namespace Selbera.IO.Win10BLE.Tests
                 var other = Guid.NewGuid();
                 peripheral.AddService(other, TestRadio.Write);
                 var client2 = device.Connect(new BLEStation { Address = 0x3A0002 }, Settings);
+                Assert.False(device.OpenNotify(client2, TestRadio.Write));
 
                 Assert.Equal(new[] { TestRadio.Service, other }, device.GetServices(client2).Select(s => s.Uuid));
                 Assert.Equal(new[] { TestRadio.Write }, device.GetCharacteristics(client2, new BLEGattService { Uuid = other }).Select(c => c.Uuid));
@@ -114,14 +115,15 @@ namespace Selbera.IO.Win10BLE.Tests
             {
                 EchoPeripheral peripheral;
                 var client = Open(radio, device, 0x3A0004, out peripheral);
-                peripheral.Written = (uuid, data) => Task.Run(() =>
+                // The radio's own thread, as on Windows: a busy thread pool can't hold the reply back.
+                peripheral.Written = (uuid, data) => new Thread(() =>
                 {
                     peripheral.Notify(TestRadio.Notify, Encoding.ASCII.GetBytes("\r\nHEL"));
                     Thread.Sleep(100);
                     peripheral.Notify(TestRadio.Notify, Encoding.ASCII.GetBytes("LO\r"));
                     Thread.Sleep(100);
                     peripheral.Notify(TestRadio.Notify, Encoding.ASCII.GetBytes("\n"));
-                });
+                }).Start();
 
                 var watch = Stopwatch.StartNew();
                 var result = client.Execute(TestRadio.Command("hello\r\n"), TestRadio.Policy(receiveIdleTimeOut: 2000));

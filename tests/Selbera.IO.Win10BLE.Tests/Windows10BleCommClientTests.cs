@@ -69,6 +69,20 @@ namespace Selbera.IO.Win10BLE.Tests
         }
 
         [Fact]
+        public void ConnectWithUnparsedUuidsOpensTheLinkWithoutWriting()
+        {
+            using (var radio = new TestRadio())
+            {
+                var peripheral = radio.Add(new EchoPeripheral(0x4A0004));
+                var client = new Windows10BleCommClient(0x4A0004, TestRadio.Service.ToString(), "notify");
+
+                Assert.True(client.Connect());
+                Assert.Empty(peripheral.Writes);
+                Assert.False(client.OpenNotify(TestRadio.Notify));
+            }
+        }
+
+        [Fact]
         public void BrowsesGattAndBindsOtherCharacteristics()
         {
             using (var radio = new TestRadio())

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Selbera.IO.Win10BLE.Tests
@@ -32,6 +31,11 @@ namespace Selbera.IO.Win10BLE.Tests
                 Assert.False(client.IsOpen);
                 Assert.Equal("AGAIN\r\n", TestRadio.Text(client.Execute(TestRadio.Command("again\r\n"))));
                 Assert.True(client.IsOpen);
+
+                var second = new WindowsBLECommClient(0x5A0001, TestRadio.Service.ToString(), TestRadio.Notify.ToString(), TestRadio.Write.ToString());
+                second.GATTTimeOut = 1;
+                Assert.True(second.Connect());
+                Assert.Equal("BOTH\r\n", TestRadio.Text(second.Execute(TestRadio.Command("both\r\n"), TestRadio.Policy())));
             }
         }
 
@@ -74,14 +78,14 @@ namespace Selbera.IO.Win10BLE.Tests
                 Assert.Equal("HELLO\r\n", TestRadio.Text(client.Execute(TestRadio.Command("hello\r\n"), TestRadio.Policy())));
 
                 var keeps = radio.Add(new EchoPeripheral(0x5A0004, atc, TestRadio.Notify, TestRadio.Write));
-                keeps.Read = uuid => Task.Run(() =>
+                keeps.Read = uuid => new Thread(() =>
                 {
                     for (int i = 0; i < 20; i++)
                     {
                         keeps.Notify(TestRadio.Notify, Prompt);
                         Thread.Sleep(300);
                     }
-                });
+                }).Start();
                 var closed = new WindowsBLECommClient(0x5A0004, atc.ToString(), TestRadio.Notify.ToString(), TestRadio.Write.ToString());
                 closed.GATTTimeOut = 1;
 
