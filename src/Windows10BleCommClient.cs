@@ -160,35 +160,35 @@ namespace Selbera.IO.Win10BLE
             int c = scanedSlaveStations.Count;
             for (int i = 0; i < c; i++)
             {
-                bool contains = scanedSlaveStations[i].Advertisement.ContainsKey(9);
-                bool contains_priority12 = scanedSlaveStations[i].Advertisement.ContainsKey(7);
-                bool contains_priority11 = scanedSlaveStations[i].Advertisement.ContainsKey(0xFF);
-                if (!contains)
+                bool hasCompleteLocalName = scanedSlaveStations[i].Advertisement.ContainsKey((byte)BLEAdvertisementType.CompleteLocalName);
+                bool hasCompleteService = scanedSlaveStations[i].Advertisement.ContainsKey((byte)BLEAdvertisementType.CompleteServiceUUIDs128Bit);
+                bool hasManufacturerData = scanedSlaveStations[i].Advertisement.ContainsKey((byte)BLEAdvertisementType.ManufacturerSpecificData);
+                if (!hasCompleteLocalName)
                     continue;
 
-                if (!contains_priority12 && !contains_priority11)
+                if (!hasCompleteService && !hasManufacturerData)
                     continue;
 
-                if (contains_priority12)
+                if (hasCompleteService)
                 {
                     // Each UUID is advertised least-significant byte first. A copy of the list is
                     // reversed, so each UUID reads in order, 32 hex digits apiece, and the stored
                     // advertisement keeps its bytes.
-                    byte[] uid = (byte[])scanedSlaveStations[i].Advertisement[7].Clone();
+                    byte[] uid = (byte[])scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.CompleteServiceUUIDs128Bit].Clone();
                     Array.Reverse(uid, 0, uid.Length);
                     string uids = BitConverter.ToString(uid, 0).Replace("-", String.Empty).ToLower();
                     // Only stations exposing the custom service go on to the name check.
                     if (!Enumerable.Range(0, uids.Length / 32).Any(k => Guid.Parse(uids.Substring(k * 32, 32)) == BLEUuids.CUSTOM_SERVICE))
                         continue;
 
-                    byte[] name_s = scanedSlaveStations[i].Advertisement[9];
+                    byte[] name_s = scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.CompleteLocalName];
                     string name = System.Text.Encoding.ASCII.GetString(name_s);
                     // The name must contain one of A C Q R S a b c, then three digits, then four
                     // hex characters. For example, "Q1234F2B" gives NUMBER "123". In this branch
                     // only NUMBER is compared with deviceFeatures; the vid list and LETTER are not
                     // used.
-                    string sam = @"(?<LETTER>[ACQRSabc])(?<NUMBER>\d{3})(?<MAC>(?i)[A-F|0-9]{4})";
-                    var p = Regex.Match(name, sam);
+                    string pattern = @"(?<LETTER>[ACQRSabc])(?<NUMBER>\d{3})(?<MAC>(?i)[A-F|0-9]{4})";
+                    var p = Regex.Match(name, pattern);
                     if (p.Success)
                     {
                         string letter = p.Groups["LETTER"].Value.ToUpper();
@@ -204,28 +204,28 @@ namespace Selbera.IO.Win10BLE
                 else
                 {
                     // 验证广播数据，若无效跳过当前循环
-                    if (scanedSlaveStations[i].Advertisement[0xFF] == null || scanedSlaveStations[i].Advertisement[0xFF].Length < 11)
+                    if (scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData] == null || scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData].Length < 11)
                         continue;
 
                     // 分析和处理相关数据
-                    byte[] vid = new byte[2], pid_b = new byte[2], pid_c = new byte[1], mac = new byte[6];
+                    byte[] vid = new byte[2], pid_b = new byte[2], software = new byte[1], mac = new byte[6];
 
                     // Shorter payloads are rejected above. A 13-byte payload holds a 2-byte vid, a
                     // 4-byte ASCII pid and a 6-byte MAC. Any other length of 11 or more holds a
                     // 2-byte vid, a 2-byte binary pid, one extra byte and a 6-byte MAC, read from
                     // the first 11 bytes.
-                    Array.Copy(scanedSlaveStations[i].Advertisement[0xFF], 0, vid, 0, 2);
-                    if (scanedSlaveStations[i].Advertisement[0xFF].Length == 13)
+                    Array.Copy(scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData], 0, vid, 0, 2);
+                    if (scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData].Length == 13)
                     {
                         pid_b = new byte[4];
-                        Array.Copy(scanedSlaveStations[i].Advertisement[0xFF], 2, pid_b, 0, 4);
-                        Array.Copy(scanedSlaveStations[i].Advertisement[0xFF], 6, mac, 0, 6);
+                        Array.Copy(scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData], 2, pid_b, 0, 4);
+                        Array.Copy(scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData], 6, mac, 0, 6);
                     }
                     else
                     {
-                        Array.Copy(scanedSlaveStations[i].Advertisement[0xFF], 2, pid_b, 0, 2);
-                        Array.Copy(scanedSlaveStations[i].Advertisement[0xFF], 4, pid_c, 0, 1);
-                        Array.Copy(scanedSlaveStations[i].Advertisement[0xFF], 5, mac, 0, 6);
+                        Array.Copy(scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData], 2, pid_b, 0, 2);
+                        Array.Copy(scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData], 4, software, 0, 1);
+                        Array.Copy(scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData], 5, mac, 0, 6);
                     }
                     // The vid bytes are read little-endian on the usual x86/x64 hosts and
                     // formatted as four upper-case hex digits. For example, bytes 0x34 0x12 give
@@ -237,7 +237,7 @@ namespace Selbera.IO.Win10BLE
                     {
                         continue;
                     }
-                    if (scanedSlaveStations[i].Advertisement[0xFF].Length == 13)
+                    if (scanedSlaveStations[i].Advertisement[(byte)BLEAdvertisementType.ManufacturerSpecificData].Length == 13)
                     {
                         // In the 13-byte layout the pid is four ASCII characters taken as they
                         // are. In the 11-byte layout it is two bytes formatted as hex, like the
@@ -285,8 +285,8 @@ namespace Selbera.IO.Win10BLE
                 if (!string.IsNullOrEmpty(device.ScanedSlaveStations[i].Name))
                 {
                     string name = device.ScanedSlaveStations[i].Name;
-                    string sam = @"(?<LETTER>[ACQRSabc])(?<NUMBER>\d{3})(?<MAC>(?i)[A-F|0-9]{4})";
-                    var m = Regex.Match(name, sam);
+                    string pattern = @"(?<LETTER>[ACQRSabc])(?<NUMBER>\d{3})(?<MAC>(?i)[A-F|0-9]{4})";
+                    var m = Regex.Match(name, pattern);
                     if (m.Success)
                     {
                         string letter = m.Groups["LETTER"].Value.ToUpper();
