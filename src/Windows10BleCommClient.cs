@@ -71,8 +71,6 @@ namespace Selbera.IO.Win10BLE
 
         #region Public Constructors and Destructors
 
-        // Constructors
-
         public Windows10BleCommClient(ulong address, 
             string serviceUuid,
             string characteristicUuid)
@@ -92,8 +90,6 @@ namespace Selbera.IO.Win10BLE
         #endregion
 
         #region Public Methods
-
-        // Methods
 
         /// <summary>
         /// 搜索指定设备名称的BLE从机设备
@@ -233,7 +229,7 @@ namespace Selbera.IO.Win10BLE
                     vid_s = BitConverter.ToUInt16(vid, 0).ToString("X4");
                     // A station is skipped unless its vid equals some entry exactly. An empty
                     // deviceVid list therefore rejects every station in this branch.
-                    if (deviceVid.All((t => vid_s != t)))
+                    if (deviceVid.All(t => vid_s != t))
                     {
                         continue;
                     }
@@ -342,28 +338,19 @@ namespace Selbera.IO.Win10BLE
 
                     Write(command.Data);
 
-                    ASCIIEncoding encoding = new ASCIIEncoding();
-                    char[] chars = encoding.GetChars(command.Data);
-
-                    StringBuilder str = new StringBuilder();
-                    for (int k = 0; k < command.Data.Length; k++)
-                    {
-                        str.Append(chars[k]);
-                    }
-
                     List<byte> msg = new List<byte>();
                     DateTime dtStart = DateTime.Now;
                     DateTime dtLastRead = DateTime.Now;
                     bool recved = false;
-                    DateTime dt1 = DateTime.Now;
+                    DateTime dtLastLog = DateTime.Now;
                     while (true)
                     {
                         System.Threading.Thread.Sleep(10);
                         if (!this._ReadBuffers.IsEmpty())
                         {
                             byte[] bytes = null;
-                            int temp = Read(out bytes);
-                            if (temp > 0)
+                            int nread = Read(out bytes);
+                            if (nread > 0)
                             {
                                 // While nothing is kept yet, leading bytes that are terminator
                                 // characters are removed. For example, with Eof "\r\n" a first
@@ -409,10 +396,10 @@ namespace Selbera.IO.Win10BLE
                         if (!recved)
                         {
                             TimeSpan span = DateTime.Now - dtStart;
-                            if (DateTime.Now - dt1 > new TimeSpan(0, 0, 0, 0, 200))
+                            if (DateTime.Now - dtLastLog > new TimeSpan(0, 0, 0, 0, 200))
                             {
                                 System.Diagnostics.Debug.WriteLine(string.Format("等待响应:{0}ms", span.TotalMilliseconds));
-                                dt1 = DateTime.Now;
+                                dtLastLog = DateTime.Now;
                             }
                             if (span.TotalMilliseconds > policy.RequestTimeOut) //如果n秒后一直没收到数据则判断为超时
                             {
@@ -500,8 +487,8 @@ namespace Selbera.IO.Win10BLE
                         if (this.Available > 0)
                         {
                             byte[] bytes;
-                            int temp = Read(out bytes);
-                            if (temp > 0)
+                            int nread = Read(out bytes);
+                            if (nread > 0)
                             {
                                 if (policy.Eof != null
                                     && policy.Eof.Length > 0
@@ -734,26 +721,24 @@ namespace Selbera.IO.Win10BLE
         /// </summary>
         public async Task<BluetoothLEDevice> ConnectAsync(BLECommSettings settings)
         {
-            BluetoothLEDevice _deviceHandle = null;
+            BluetoothLEDevice deviceHandle = await BluetoothLEDevice.FromBluetoothAddressAsync(settings.Address);
 
-            _deviceHandle = await BluetoothLEDevice.FromBluetoothAddressAsync(settings.Address);
-
-            if (_deviceHandle != null)
+            if (deviceHandle != null)
             {
-                DeviceHandle = _deviceHandle;
+                DeviceHandle = deviceHandle;
                 SetCommSettings(settings);
 
-                bool flag1 = Guid.TryParse(settings.ServiceUuid, out Guid serviceUuid);
-                bool flag2 = Guid.TryParse(settings.CharacteristicUuid, out Guid characteristicUuid) & flag1;
-                bool flag3 = Guid.TryParse(settings.WriteCharacteristicUuid, out Guid writeCharacteristicUuid) & flag2;
-                if (flag3)
+                bool serviceParsed = Guid.TryParse(settings.ServiceUuid, out Guid serviceUuid);
+                bool notifyParsed = Guid.TryParse(settings.CharacteristicUuid, out Guid characteristicUuid) & serviceParsed;
+                bool allParsed = Guid.TryParse(settings.WriteCharacteristicUuid, out Guid writeCharacteristicUuid) & notifyParsed;
+                if (allParsed)
                 {
                     await SetCurrentCharacteristicAsync(this,
                     characteristicUuid, serviceUuid, writeCharacteristicUuid);
                 }
             }
 
-            return _deviceHandle;
+            return deviceHandle;
         }
 
         public void ClearAllBuffer()
@@ -803,7 +788,7 @@ namespace Selbera.IO.Win10BLE
                 return;
             GattWriteOption option = GattWriteOption.WriteWithResponse;
             int n = data.Length / MTU;
-            int nose = data.Length % MTU;
+            int remainder = data.Length % MTU;
             byte[] temp = new byte[MTU];
             for (int i = 0; i < n; i++)
             {
@@ -817,10 +802,10 @@ namespace Selbera.IO.Win10BLE
                 }
                 resultStream = null;
             }
-            if (nose > 0)
+            if (remainder > 0)
             {
-                temp = new byte[nose];
-                Array.Copy(data, (n) * MTU, temp, 0, nose);
+                temp = new byte[remainder];
+                Array.Copy(data, n * MTU, temp, 0, remainder);
                 IBuffer resultStream = CryptographicBuffer.CreateFromByteArray(temp);
                 System.Diagnostics.Debug.WriteLine("发送数据：" + DateTime.Now.ToString("HH:mm:ss.fff") + " " + Encoding.ASCII.GetString(temp));
                 GattCommunicationStatus status = await  _writeCharacteristic?.WriteValueAsync(resultStream, option);
@@ -1018,11 +1003,11 @@ namespace Selbera.IO.Win10BLE
                     return false;
                 }
                 System.Threading.Thread.Sleep(500);
-                succ =  await BindNotifyAndWriteCharacteristic(characteristic, writeCharacteristic, succ);
+                succ = await BindNotifyAndWriteCharacteristic(characteristic, writeCharacteristic);
             }
             else
             {
-                  succ =  await BindNotifyAndWriteCharacteristic(this. Characteristic, writeCharacteristic,succ);
+                succ = await BindNotifyAndWriteCharacteristic(this.Characteristic, writeCharacteristic);
             }
 
             return succ;
@@ -1043,11 +1028,10 @@ namespace Selbera.IO.Win10BLE
         /// The current characteristic must be set before OpenNotifyAsync is called, because that
         /// method returns false when its argument is not the current notify characteristic.
         /// </summary>
-        private async Task<bool> BindNotifyAndWriteCharacteristic(GattCharacteristic characteristic, GattCharacteristic writeCharacteristic, bool succ)
+        private async Task<bool> BindNotifyAndWriteCharacteristic(GattCharacteristic characteristic, GattCharacteristic writeCharacteristic)
         {
             this.SetCurrentCharacteristic(characteristic, writeCharacteristic);
-            succ = await this.OpenNotifyAsync(characteristic);
-            return succ;
+            return await this.OpenNotifyAsync(characteristic);
         }
 
         internal bool OpenNotify(GattCharacteristic characteristic)
