@@ -250,11 +250,11 @@ namespace Selbera.IO.Win10BLE
                                     }
                                     else
                                     {
-                                        var result2 =
+                                        var notifyResult =
                                         await _CommunicationService.GetCharacteristicsForUuidAsync(Guid.Parse(Settings.CharacteristicUuid));
 
-                                        _NotifyCharacteristic = result2.Status == GattCommunicationStatus.Success ?
-                                            result2.Characteristics[0] : null;
+                                        _NotifyCharacteristic = notifyResult.Status == GattCommunicationStatus.Success ?
+                                            notifyResult.Characteristics[0] : null;
 
                                         // The handler is removed before it is added, so repeated
                                         // connects on the same characteristic do not deliver each
@@ -262,11 +262,11 @@ namespace Selbera.IO.Win10BLE
                                         _NotifyCharacteristic.ValueChanged -= OnValueChanged;
                                         _NotifyCharacteristic.ValueChanged += OnValueChanged;
 
-                                        var result3 =
+                                        var writeResult =
                                         await _CommunicationService.GetCharacteristicsForUuidAsync(Guid.Parse(Settings.WriteCharacteristicUuid));
 
-                                        _WriteCharacteristic = result3.Status == GattCommunicationStatus.Success ?
-                                            result3.Characteristics[0] : null;
+                                        _WriteCharacteristic = writeResult.Status == GattCommunicationStatus.Success ?
+                                            writeResult.Characteristics[0] : null;
                                     }
 
                                 }
@@ -286,7 +286,7 @@ namespace Selbera.IO.Win10BLE
                                 // once. The result is not used, but if the read throws, the catch
                                 // below reports the connect as failed.
                                 await Task.Delay(500);
-                                var value = await _WriteCharacteristic.ReadValueAsync();
+                                await _WriteCharacteristic.ReadValueAsync();
                                 return true;
                             }
                             catch
@@ -518,14 +518,6 @@ namespace Selbera.IO.Win10BLE
                     // they cannot be mistaken for this reply.
                     ClearAllBuffer();
                     Write(command.Data);
-                    var encode = new ASCIIEncoding();
-
-                    var chars = encode.GetChars(command.Data);
-                    var sb = new StringBuilder();
-                    for (int j = 0; j < command.Data.Length; j++)
-                    {
-                        sb.Append(chars[j]);
-                    }
 
                     var cache = new List<byte>();
 
@@ -670,9 +662,10 @@ namespace Selbera.IO.Win10BLE
                 while (count++ < tryCount)
                 {
                     var cache = new List<byte>();
+                    //请求时间
+                    var requestTime = DateTime.Now;
                     //相应时间
                     var responseTime = DateTime.Now;
-                    var recvTime = DateTime.Now;
                     var isRecvData = false;
                     //等待响应
                     while (true)
@@ -708,7 +701,7 @@ namespace Selbera.IO.Win10BLE
                                 {
                                     cache.AddRange(buf);
                                 }
-                                recvTime = DateTime.Now;
+                                responseTime = DateTime.Now;
                                 if (!isRecvData)
                                     isRecvData = true;
                                 {
@@ -721,14 +714,14 @@ namespace Selbera.IO.Win10BLE
                         }
                         if (!isRecvData)
                         {
-                            if ((DateTime.Now - responseTime).TotalMilliseconds > policy.RequestTimeOut)
+                            if ((DateTime.Now - requestTime).TotalMilliseconds > policy.RequestTimeOut)
                             {
                                 break;
                             }
                         }
                         else
                         {
-                            var idle = DateTime.Now - recvTime;
+                            var idle = DateTime.Now - responseTime;
                             if (idle.TotalMilliseconds > policy.ReceiveIdleTimeOut)
                             {
                                 // 返回当前获取到的结果
