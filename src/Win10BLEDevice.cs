@@ -78,7 +78,7 @@ namespace Selbera.IO.Win10BLE
                     hex = "0" + hex;
                 }
 
-                var lm = new BLEStation
+                var slave = new BLEStation
                 {
                     Name = args.Advertisement.LocalName,
                     Address = args.BluetoothAddress,
@@ -86,7 +86,7 @@ namespace Selbera.IO.Win10BLE
                     Advertisement = bleData,
                     Mac = Regex.Replace(hex, @"(\w{2})", "$1:").Trim(':')
                 };
-                _scanedSlaveStations.Add(lm);
+                _scanedSlaveStations.Add(slave);
             }
         }
 

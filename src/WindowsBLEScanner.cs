@@ -60,7 +60,7 @@ namespace Selbera.IO.Win10BLE
                 // When a type appears in more than one section, the first section's bytes are
                 // kept.
                 if (!data.Any(t => t.Key == section.DataType))
-                    data.Add(section.DataType, bytes); ;
+                    data.Add(section.DataType, bytes);
             }
 
             // The hex address is left-padded to 12 digits and then split into pairs. For example,
